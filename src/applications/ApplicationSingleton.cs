@@ -369,7 +369,7 @@ namespace ElveRix.applications
         private static string GetLastDirName(string fullName)
         {
             var desextension = fullName;
-            var iChar = (desextension).LastIndexOf(char.Parse("\\"));
+            var iChar = (desextension).LastIndexOf(Path.DirectorySeparatorChar);
             if (iChar > -1)
             {
                 desextension = desextension.Substring(iChar + 1);

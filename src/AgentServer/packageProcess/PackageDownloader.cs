@@ -16,7 +16,6 @@ using static com.quadaro.commons.Log4NetHelper;
 using BribeRo;
 using BribeRo.commonutils;
 using BribeRo.commonutils.subscriptions;
-using BribeRo.datacontracts;
 using BribeRo.datacontracts.subscriptions;
 using ElveRix.applications;
 using ElveRix.subscriptions;
@@ -235,7 +234,7 @@ namespace ElveRix.packageProcess
                     // Always COPY Workspaces in our repository
                     CopySampleWorkspace(version);
 
-                    bool existCabToImport = Directory.Exists(version.Directory) && Directory.GetFiles(version.Directory, "*.CAB").Length > 0;
+                    bool existCabToImport = Directory.Exists(version.Directory) && Directory.GetFiles(version.Directory, "*.cab").Length > 0;
                     if (existCabToImport)
                     {
                         if (AreComponentsAlreadyImported(version, ItemSingleton.Instance.missingComponents))
@@ -320,7 +319,7 @@ namespace ElveRix.packageProcess
         {
             bool componentsFound = false;
             //the component is imported if the directory exist and has already the components.
-            if (Directory.GetFiles(version.Directory, "*.CAB").Length > 0)
+            if (Directory.GetFiles(version.Directory, "*.cab").Length > 0)
             {               
                 if (version.Components != null && version.Components.Count > 0)
                 {
@@ -808,7 +807,7 @@ namespace ElveRix.packageProcess
 
         internal static bool AreThereCABFilesToImport(Strategy version)
         {
-            return Directory.GetFiles(version.Directory, "*.CAB").Length > 0;
+            return Directory.GetFiles(version.Directory, "*.cab").Length > 0;
         }
 
         #endregion

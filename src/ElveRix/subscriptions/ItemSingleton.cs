@@ -907,7 +907,7 @@ namespace ElveRix.subscriptions
                 string[] itemFolders = Directory.GetDirectories(currentSubscriptionsRoot);
                 foreach (string itemFolder in itemFolders)
                 {
-                    int folderLastSlash = itemFolder.LastIndexOf('\\');
+                    int folderLastSlash = itemFolder.LastIndexOf(Path.DirectorySeparatorChar);
                     string itemFolderWithitemName = itemFolder.Substring(folderLastSlash + 1);
                     Item theItem = null;
                     foreach (Item item in items)

@@ -20,7 +20,7 @@ namespace ElveRix
         }
         public void LaunchTradingApp(string[] appComponentsXml)
         {
-
+            ApplicationSingleton.Instance.LaunchTradingApp(appComponentsXml);
         }
 
         public int getFeedStatus()

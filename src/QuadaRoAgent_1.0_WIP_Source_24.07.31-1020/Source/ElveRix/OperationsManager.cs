@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using com.quadaro.commons;
-using ELUtils;
 using BribeRo.commonutils.subscriptions;
 using BribeRo.datacontracts.subscriptions;
 using BribeRo.serviceinterfaces.packageinfo;

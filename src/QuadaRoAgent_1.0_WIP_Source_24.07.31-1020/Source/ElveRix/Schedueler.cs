@@ -7,17 +7,13 @@ using com.quadaro.commons;
 using ElveRix.packageProcess;
 using ElveRix.applications;
 using ElveRix.subscriptions;
-using ElveRix.configuration;
-using com.QuadaRo.TSLanguage;
 using TsShareNet;
 using ElveRix.Logging;
 using QuadaRoNetworkLibrary;
-using BribeRo.datacontracts;
 using BribeRo.datacontracts.enumerations;
 using BribeRo.datacontracts.subscriptions;
 using BribeRo.commonutils.subscriptions;
 using BribeRo.serviceinterfaces.packageinfo;
-using ELUtils;
 using QuadaRoNetworkLibrary.DelegateUtils;
 
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ServiceModel;
 using com.quadaro.commons;
 using log4net;
-using BribeRo.datacontracts.applications;
 using BribeRo.serviceinterfaces;
 using BribeRo.serviceinterfaces.packageinfo;
 using BribeRo.serviceinterfaces.subscriptions;

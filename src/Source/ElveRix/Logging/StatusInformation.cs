@@ -1,6 +1,6 @@
 using System;
 
-namespace Logging
+namespace ElveRix.Logging
 {
     public class StatusInformation
     {

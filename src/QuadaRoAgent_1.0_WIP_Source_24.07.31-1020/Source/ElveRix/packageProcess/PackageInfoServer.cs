@@ -9,7 +9,7 @@ namespace ElveRix
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Reentrant)]
     public class PackageInfoServer : IPackageInfoServer
     {
-        public OperationsManager.DelegateMigrationOrUpgradeRunning IsMigrationOrUpgradeRunning;
+        public OperationsManager.DelegateMigrationOrUpgradeRunning IsMigrationOrUpgradeRunning = PackageInfoSingleton.Instance.IsMigrationOrUpgradeRunning;
 
         public void Subscribe(string clientId)
         {

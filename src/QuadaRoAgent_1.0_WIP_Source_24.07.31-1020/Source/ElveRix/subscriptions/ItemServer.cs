@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ServiceModel;
 
-using ElveRix.configuration;
 using BribeRo.serviceinterfaces.subscriptions;
 using BribeRo.datacontracts.subscriptions;
 using BribeRo.serviceinterfaces;

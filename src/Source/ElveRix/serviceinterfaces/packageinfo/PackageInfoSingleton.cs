@@ -7,15 +7,11 @@ using System.IO;
 using BribeRo.commonutils;
 using System.Diagnostics;
 using ElveRix.subscriptions;
-using QuadaRoCommons.commons;
-using QuadaRoInterfaces.Utils;
 using ElveRix.callbacksubscriptions;
 using ElveRix.applications;
 using com.quadaro.strategynetwork.proxies.packageservice;
 using com.quadaro.commons;
-using com.quadaro.strategynetwork.commons;
 using QuadaRoNetworkLibrary;
-using ElveRix.OperationsManager;
 
 namespace BribeRo.serviceinterfaces.packageinfo
 {

@@ -1,0 +1,8 @@
+namespace BribeRo.datacontracts.enumerations
+{
+    public enum EFeedStatus
+    {
+        eOk = 0,
+        eNoFeedSelected
+    }
+}
