@@ -43,14 +43,18 @@ namespace ElveRix.callbacksubscriptions
             }
         }
 
+        /// <summary>
+        /// Calls the operation on every subscriber; whether one of them received it
+        /// </summary>
         private bool deliver(object[] args)
         {
-            List<KeyValuePair<string, T>> callbacks = SubscriptionManagerRepository<T>.Instance.Callbacks;
-            foreach (KeyValuePair<string, T> callback in callbacks)
+            bool delivered = false;
+            foreach (KeyValuePair<string, T> callback in SubscriptionManagerRepository<T>.Instance.Callbacks)
             {
                 try
                 {
                     operation.Invoke(callback.Value, args);
+                    delivered = true;
                 }
                 catch (Exception ex)
                 {
@@ -58,7 +62,7 @@ namespace ElveRix.callbacksubscriptions
                     SubscriptionManagerRepository<T>.Instance.Drop(callback.Key, callback.Value);
                 }
             }
-            return callbacks.Count > 0;
+            return delivered;
         }
     }
 }
