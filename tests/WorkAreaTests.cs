@@ -26,7 +26,8 @@ namespace QuadaRoAgent.Tests
                 Agent.WriteSubscriptions(1301, Agent.Subscription("Migrated Kit", Agent.Version(13011, "Migrated Kit", "1")));
 
                 Client client = Agent.Client;
-                Assert.True(Agent.UseSession(client, 1301));
+                Assert.True(client.App.setSessionID(1301));
+                Assert.Null(client.Info.ObtainMissingInformation("plug-in", 1301));
                 client.WaitFor("OnLaunchImportCompleted", a => (int)a[0] == 1301 && (int)a[1] == 1);
                 client.WaitFor("VersionUpdated", a => ((Strategy)a[1]).StrategyID == 13011 && ((Strategy)a[1]).StatusValue == VersionStatus.Imported);
                 Agent.WaitUntil(() => dialog.Count == 2, "the migrating dialog shown then hidden");
