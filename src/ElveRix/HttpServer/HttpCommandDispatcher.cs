@@ -12,7 +12,7 @@ namespace ElveRix.HttpServer
     {
         private readonly byte[] imgbytes;
         private readonly string ports;
-        private readonly Dictionary<string, HttpNotifyCommand> commands = new Dictionary<string, HttpNotifyCommand>();
+        private readonly HashSet<string> commands = new HashSet<string>();
         private readonly List<HttpListenerContext> waitingRequests = new List<HttpListenerContext>();
         private HttpListener listener;
 
@@ -26,12 +26,12 @@ namespace ElveRix.HttpServer
 
         public void AddCommand(HttpNotifyCommand command)
         {
-            commands[command.Name] = command;
+            commands.Add(command.Name);
         }
 
         public bool CommandExists(string name)
         {
-            return commands.ContainsKey(name);
+            return commands.Contains(name);
         }
 
         /// <summary>
@@ -113,7 +113,7 @@ namespace ElveRix.HttpServer
             {
                 if (RequestReceived != null)
                 {
-                    RequestReceived(this, new RequestEventArgs(command));
+                    RequestReceived(this, new RequestEventArgs());
                 }
             }
             finally

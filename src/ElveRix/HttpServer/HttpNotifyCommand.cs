@@ -15,11 +15,5 @@ namespace ElveRix.HttpServer
 
     public class RequestEventArgs : EventArgs
     {
-        public RequestEventArgs(string command)
-        {
-            Command = command;
-        }
-
-        public string Command { get; private set; }
     }
 }
