@@ -53,7 +53,10 @@ namespace ElveRix.callbacksubscriptions
             {
                 try
                 {
-                    operation.Invoke(callback.Value, args);
+                    lock ((object)callback.Value)
+                    {
+                        operation.Invoke(callback.Value, args);
+                    }
                     delivered = true;
                 }
                 catch (Exception ex)
