@@ -48,13 +48,20 @@ namespace QuadaRoAgent.Tests
         }
 
         [Fact]
-        public void APackageTheStoreLacksEndsInError()
+        public void APackageTheStoreLacksOrThePlatformCannotImportEndsInError()
         {
             Agent.WriteSubscriptions(1002, Agent.Subscription("Missing Kit", Agent.Version(10021, "Missing Kit", "1")));
             Client client = Agent.Client;
             Agent.UseSession(client, 1002);
             client.WaitFor("VersionUpdated", a => ((Strategy)a[1]).StrategyID == 10021 && ((Strategy)a[1]).StatusValue == VersionStatus.Error);
             Assert.False(File.Exists(Path.Combine(Agent.SessionFolder(1002), "Missing Kit", "Version 1_12", "response.cab")));
+
+            // The .eld holds a line that is no component
+            Agent.WritePackage(10031, "1|BrokenStudy", "Broken");
+            Agent.WriteSubscriptions(1003, Agent.Subscription("Broken Kit", Agent.Version(10031, "Broken Kit", "1")));
+            Agent.UseSession(client, 1003);
+            client.WaitFor("VersionUpdated", a => ((Strategy)a[1]).StrategyID == 10031 && ((Strategy)a[1]).StatusValue == VersionStatus.Error);
+            Assert.Empty(client.Received("VersionUpdated", a => ((Strategy)a[1]).StrategyID == 10031 && ((Strategy)a[1]).StatusValue == VersionStatus.Imported));
         }
 
         [Fact]

@@ -124,10 +124,13 @@ namespace ElveRix.packageProcess
             //only if the status is new
             if (version.StatusValue.Equals(VersionStatus.New) || version.StatusValue.Equals(VersionStatus.Error))
             {
+                //keep track, before the processing can end
+                lock (counterLock)
+                {
+                    counter++;
+                }
                 ProcessingPackage postDelegate = new ProcessingPackage(this.ProcessPackage);
                 postDelegate.BeginInvoke(sessionId, version, new AsyncCallback(this.Callback), postDelegate);
-                //keep track
-                counter++;
                 LogInstance.DebugFormat("Version: {0}, Counter{1}",version.Name, counter);
             }
             else
@@ -159,7 +162,7 @@ namespace ElveRix.packageProcess
         public void Callback(IAsyncResult ar)
         {
             ProcessingPackage del = (ProcessingPackage)ar.AsyncState;
-            notificationNedeed = notificationNedeed || (bool)del.EndInvoke(ar);
+            notificationNedeed = (bool)del.EndInvoke(ar) || notificationNedeed;
 
             if (counter > 0)
             {
@@ -391,6 +394,7 @@ namespace ElveRix.packageProcess
                         {
                             LogInstance.Warn(fr.Message);
                             ret = null;
+                            retries++;
                             Thread.Sleep((int)fr.Detail.WaitForNextAttempt.TotalMilliseconds);
                         }
                         catch (Exception exe)
@@ -514,6 +518,10 @@ namespace ElveRix.packageProcess
                         {
                             bool successfullyImported = false;
                             SynchronizeEasyLanguage(sessionID, version, ref successfullyImported);
+                            if (!successfullyImported)
+                            {
+                                throw new CriticalException("The package could not be imported " + version.Name);
+                            }
                             actualStatus = VersionStatus.Imported;
                             LogInstance.DebugFormat("Sending Message Ready {0}:{1}", version.Name, VersionStatus.Imported.ToString());
 

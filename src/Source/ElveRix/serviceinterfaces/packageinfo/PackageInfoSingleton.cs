@@ -118,7 +118,10 @@ namespace BribeRo.serviceinterfaces.packageinfo
         {
             try
             {
-                return missingInformations[sessionID];
+                lock (missingInformations)
+                {
+                    return missingInformations[sessionID];
+                }
             }
             catch (Exception e)
             {
@@ -136,7 +139,10 @@ namespace BribeRo.serviceinterfaces.packageinfo
 
         private void setMissingInformation(int sessionID, byte[] info)
         {
-             missingInformations[sessionID] = info;
+            lock (missingInformations)
+            {
+                missingInformations[sessionID] = info;
+            }
         }
         /// <summary>
         /// Obtain the information from the package service 
