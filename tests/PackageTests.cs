@@ -7,6 +7,7 @@ using System.Threading;
 using BribeRo.commonutils.subscriptions;
 using BribeRo.datacontracts.subscriptions;
 using BribeRo.serviceinterfaces.packageinfo;
+using com.quadaro.commons;
 using ElveRix.packageProcess;
 using ElveRix.subscriptions;
 using TsShareNet;
@@ -100,6 +101,26 @@ namespace QuadaRoAgent.Tests
             {
                 ItemSingleton.Instance.PendingUpdatesAvailable -= pending;
             }
+        }
+
+        [Fact]
+        public void OfTwoNewVersionsTheHigherNumberIsAnnounced()
+        {
+            Agent.WritePackage(15029, "1|NineStudy");
+            Agent.WriteSubscriptions(1502, Agent.Subscription("Nine Kit", Agent.Version(15029, "Nine Kit", "9")));
+            Client client = Agent.Client;
+            Agent.UseSession(client, 1502);
+            client.WaitForItem("ItemUpdated", "Nine Kit", i => i.Status == "Ready");
+
+            // The next session gets version 9 from the previous one's folder, and the store adds version 10
+            VersionUtils.StoreSetting(1503, new LocalSetting() { SessionId = 1503, LastElversionNumber = 12 });
+            GeneralUtils.SetELVersionLastRun(1503);
+            Directory.CreateDirectory(Path.Combine(Agent.SessionFolder(1503), "Nine Kit"));
+            Agent.WriteSubscriptions(1503, Agent.Subscription("Nine Kit", Agent.Version(15029, "Nine Kit", "9"), Agent.Version(15030, "Nine Kit", "10")));
+            Agent.UseSession(client, 1503);
+            client.WaitFor("VersionAdded", a => ((Strategy)a[1]).StrategyID == 15030);
+            Assert.Empty(client.Received("VersionAdded", a => ((Strategy)a[1]).StrategyID == 15029 && ((Strategy)a[1]).Directory.StartsWith(Agent.SessionFolder(1503))));
+            Assert.Equal("PendingUserUpdate", client.Items.getItemByName("Nine Kit").Status);
         }
 
         [Fact]

@@ -75,6 +75,35 @@ namespace QuadaRoAgent.Tests
         }
 
         [Fact]
+        public void ANewProductWhoseComponentsTheWarehouseLacksIsDownloaded()
+        {
+            string version = Path.Combine(Agent.SessionFolder(606), "Ghost Kit", "Version 1_12");
+            Directory.CreateDirectory(version);
+            VersionUtils.SerializeComponents(version, new List<Component>() { new Component() { name = "GhostStudy", whType = 1 } });
+            VersionUtils.StoreSetting(606, new LocalSetting() { SessionId = 606, LastElversionNumber = 12 });
+            GeneralUtils.SetELVersionLastRun(606);
+            Agent.WritePackage(6061, "1|GhostStudy");
+            Agent.WriteSubscriptions(606, Agent.Subscription("Ghost Kit", Agent.Version(6061, "Ghost Kit", "1")));
+
+            Client client = Agent.Client;
+            Agent.UseSession(client, 606);
+            client.WaitFor("VersionUpdated", a => ((Strategy)a[1]).StrategyID == 6061 && ((Strategy)a[1]).StatusValue == VersionStatus.Imported);
+            Assert.NotNull(Agent.WarehouseEntry("GhostStudy"));
+        }
+
+        [Fact]
+        public void AProductThatCannotBeProcessedKeepsItsItemAndFolder()
+        {
+            Client client = Agent.Client;
+            Agent.ImportedSession(client, 607, "Damaged Kit", 6071, "1|DamagedStudy");
+            File.WriteAllText(Path.Combine(Agent.SessionFolder(607), "Damaged Kit", "Version 1_12", "components.xml"), "<ArrayOfComponent><Comp");
+
+            client.Items.processSubscriptionInformation();
+            Assert.NotNull(client.Items.getItemByName("Damaged Kit"));
+            Assert.True(Directory.Exists(Path.Combine(Agent.SessionFolder(607), "Damaged Kit")));
+        }
+
+        [Fact]
         public void NoSubscriptionsIsPromptedOnce()
         {
             List<string> prompts = new List<string>();

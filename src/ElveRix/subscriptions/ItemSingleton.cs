@@ -823,10 +823,14 @@ namespace ElveRix.subscriptions
                         Item newItem = processSubscription(sessionID, associatedProduct, newItems, updatedItems, newVersions, updatedVersions, deletedVersions);
                         allNewItems.Add(newItem.Name, newItem);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-                        Log4NetHelper.LogInstance.DebugFormat("Error Processing Subscriptions for, {0}", sessionID);
-
+                        Log4NetHelper.LogInstance.Error(string.Format("Error Processing Subscriptions for, {0}: {1}", sessionID, associatedProduct.Name), ex);
+                        // The product is still subscribed: it keeps its current item
+                        if (currentItems.ContainsKey(associatedProduct.Name))
+                        {
+                            allNewItems.Add(associatedProduct.Name, currentItems[associatedProduct.Name]);
+                        }
                     }
                 }
                 foreach (KeyValuePair<string, Item> oldItem in currentItems.Where(oI => !allNewItems.ContainsKey(oI.Key)))
@@ -1206,7 +1210,7 @@ namespace ElveRix.subscriptions
         private static IEnumerable<Strategy> GetLatestVersionsOnly(IEnumerable<Strategy> newVersions)
         {
             IOrderedEnumerable<Strategy> newVersionsOrdered = newVersions
-                .OrderBy(c => c.Name).ThenByDescending(c => int.Parse(c.Number));
+                .OrderBy(c => c.ItemName).ThenBy(c => int.Parse(c.Number));
 
             string itemNamePrev = "";
             int sidPrev = 0;
@@ -1626,7 +1630,8 @@ namespace ElveRix.subscriptions
         }
         public Item SetCollectionVersionItemStatus(string itemName, Strategy version)
         {
-            Item item = Items[itemName];
+            // An item not stored yet is the version's own
+            Item item = Items.ContainsKey(itemName) ? Items[itemName] : version.Item;
             if (item != null)
             {
                 for (int i = 0; i < item.Versions.Count; i++)
@@ -1989,6 +1994,12 @@ namespace ElveRix.subscriptions
 
         public void FireAllLatestVersionUpdate(int sessionId, List<Strategy> versionsPending)
         {
+            if (versionsPending.Count == 0)
+            {
+                return;
+            }
+            PackageDownloader.Instance.OnVersionImportedEvent -= Instance_OnVersionImportedEvent;
+            PackageDownloader.Instance.OnVersionNotImportedEvent -= Instance_OnVersionImportedEvent;
             PackageDownloader.Instance.OnVersionImportedEvent += Instance_OnVersionImportedEvent;
             PackageDownloader.Instance.OnVersionNotImportedEvent += Instance_OnVersionImportedEvent;
             PackageInfoSingleton.IsUpdateInProgress = true;
