@@ -80,6 +80,11 @@ namespace QuadaRoAgent.Tests
             File.WriteAllText(Path.Combine(newer, "Delta.tsw"), "delta");
             string older = Path.Combine(Agent.SessionFolder(212), "Delta Kit", "Version 1_12");
             Directory.CreateDirectory(older);
+            foreach (string version in new[] { "Version 9_12", "Version 10_12" })
+            {
+                Directory.CreateDirectory(Path.Combine(Agent.SessionFolder(211), "Echo Kit", version));
+            }
+            Directory.CreateDirectory(Path.Combine(Agent.SessionFolder(212), "Echo Kit", "Version 9_12"));
 
             Client client = Agent.Client;
             Agent.UseSession(client, 211);
@@ -88,6 +93,7 @@ namespace QuadaRoAgent.Tests
             Assert.True(File.Exists(Path.Combine(Agent.SessionFolder(212), "Delta Kit", "Version 2_12", "Workspaces", "Delta.tsw")));
             Assert.False(Directory.Exists(older));
             Assert.True(File.Exists(PackageDownloader.GetSampleWorkspaceFullPath("Delta Kit ( Version 2 )")));
+            Assert.True(Directory.Exists(Path.Combine(Agent.SessionFolder(212), "Echo Kit", "Version 10_12")));
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.IO;
 using BribeRo.commonutils.subscriptions;
 using BribeRo.datacontracts.subscriptions;
 using ElveRix;
+using ElveRix.applications;
 using ElveRix.subscriptions;
 using Xunit;
 
@@ -16,6 +17,9 @@ namespace QuadaRoAgent.Tests
             List<bool> dialog = new List<bool>();
             OperationsManager.DelegateShowMigratingDialog show = visible => { lock (dialog) dialog.Add(visible); };
             Agent.Manager.OnShowMigratingDialog += show;
+            List<int> launchImports = new List<int>();
+            ApplicationSingleton.OnLaunchImportCompleted launched = status => { lock (launchImports) launchImports.Add(status); };
+            ApplicationSingleton.Instance.LaunchImportComplete += launched;
             try
             {
                 // Imported before, in a work area that has no Settings.trk
@@ -24,6 +28,7 @@ namespace QuadaRoAgent.Tests
                 VersionUtils.SerializeComponents(oldVersion, new List<Component>() { new Component() { name = "MigratedStudy", whType = 1 } });
                 Agent.WritePackage(13011, "1|MigratedStudy");
                 Agent.WriteSubscriptions(1301, Agent.Subscription("Migrated Kit", Agent.Version(13011, "Migrated Kit", "1")));
+                File.WriteAllBytes(Path.Combine(Agent.Store, "1301", "packageinfo.bin"), new byte[] { 13 });
 
                 Client client = Agent.Client;
                 Assert.True(client.App.setSessionID(1301));
@@ -31,6 +36,12 @@ namespace QuadaRoAgent.Tests
                 client.WaitFor("OnLaunchImportCompleted", a => (int)a[0] == 1301 && (int)a[1] == 1);
                 client.WaitFor("VersionUpdated", a => ((Strategy)a[1]).StrategyID == 13011 && ((Strategy)a[1]).StatusValue == VersionStatus.Imported);
                 Agent.WaitUntil(() => dialog.Count == 2, "the migrating dialog shown then hidden");
+                Assert.Equal(new[] { true, false }, dialog);
+                Agent.WaitUntil(() => launchImports.Contains(1), "LaunchImportComplete");
+
+                // The migration has ended: a later check that changes nothing ends nothing more
+                client.Info.ObtainMissingInformation("plug-in", 1301);
+                client.Items.processSubscriptionInformation();
                 Assert.Equal(new[] { true, false }, dialog);
                 Assert.True(File.Exists(Path.Combine(oldVersion, "response.cab")));
                 Agent.WaitUntil(() => File.Exists(Path.Combine(Agent.SessionFolder(1301), "Settings.trk")), "Settings.trk");
@@ -44,6 +55,7 @@ namespace QuadaRoAgent.Tests
             finally
             {
                 Agent.Manager.OnShowMigratingDialog -= show;
+                ApplicationSingleton.Instance.LaunchImportComplete -= launched;
             }
         }
 

@@ -117,6 +117,18 @@ namespace ElveRix.applications
         private void _DispatchLaunchImportComplete(int importStatus)
         {
             Log4NetHelper.LogInstance.DebugFormat("_DispatchLaunchImportComplete, {0}", importStatus);
+            if (LaunchImportComplete != null)
+            {
+                try
+                {
+                    LaunchImportComplete(importStatus);
+                }
+                catch (Exception ex)
+                {
+                    Log4NetHelper.LogInstance.Error($"{ex.Message} {importStatus}", ex);
+                }
+            }
+
             LaunchImportCompleteQueue.notifyCallbacks(getSessionID(), importStatus);
         }
 
@@ -350,7 +362,8 @@ namespace ElveRix.applications
         private int GetVersionFromFolderName(string productFolderName)
         {
             int v;
-            var orderVersionDirs = Directory.GetDirectories(productFolderName).OrderByDescending(c => c);
+            // The longer version number is the higher one: Version 10 comes before Version 9
+            var orderVersionDirs = Directory.GetDirectories(productFolderName).OrderByDescending(c => GetLastDirName(c).Split('_')[0].Length).ThenByDescending(c => c);
             var lastVersion = string.Empty;
             if (orderVersionDirs.Any())
                 lastVersion = GetLastDirName(orderVersionDirs.FirstOrDefault());
@@ -397,8 +410,9 @@ namespace ElveRix.applications
                 var lastSessionFolder = DirectoryUtil.getSessionDirectory("Session", lastSessionId);
                 var sesionFolder = DirectoryUtil.getSessionDirectory("Session", sessionID);
 
-                var lastSessionProducts = Directory.GetDirectories(lastSessionFolder);
-                var sessionProducts = Directory.GetDirectories(sesionFolder);
+                // A session that has no folder yet has no product to share
+                var lastSessionProducts = Directory.Exists(lastSessionFolder) ? Directory.GetDirectories(lastSessionFolder) : new string[0];
+                var sessionProducts = Directory.Exists(sesionFolder) ? Directory.GetDirectories(sesionFolder) : new string[0];
 
                 var shared = GetSharedProducts(lastSessionId,
                     lastSessionProducts.ToList(), sessionId,
@@ -432,9 +446,9 @@ namespace ElveRix.applications
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                Log4NetHelper.LogInstance.Error($"Error copying the newer product versions of session {lastSessionId} to {sessionId}", ex);
             }
         }
 

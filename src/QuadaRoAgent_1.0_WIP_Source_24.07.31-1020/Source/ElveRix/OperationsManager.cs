@@ -300,18 +300,29 @@ namespace ElveRix
             GetUpgradeFlags(sessionId, out migrate, out upgrade);
             if (migrate || upgrade)
             {
-                PackageDownloader.Instance.OnDownloadCompletedMigrated += delegate { if (migrate) EndMigration(sessionId, 1); if (upgrade) EndUpgrade(sessionId, 1); };
-                scheduler.OnNoSubscriptionReceived += delegate
+                // The handlers end this migration or upgrade once, in its session, and leave the events then
+                PackageDownloader.delDownloadCompletedMigrated downloadCompleted = null;
+                Schedueler.SubscriptionEvent noSubscriptionReceived = null;
+                ItemSingleton.DelegateNoSubscriptionsChanged noSubscriptionsChanged = null;
+                Schedueler.SubscriptionEvent subscriptionError = null;
+                Action<int> end = status =>
                 {
-                    if (migrate) EndMigration(sessionId, 1);
-                    if (upgrade) EndUpgrade(sessionId, 1);
+                    if (sessionId != ApplicationSingleton.Instance.getSessionID()) return;
+                    PackageDownloader.Instance.OnDownloadCompletedMigrated -= downloadCompleted;
+                    scheduler.OnNoSubscriptionReceived -= noSubscriptionReceived;
+                    ItemSingleton.Instance.OnNoSubscriptionsChanged -= noSubscriptionsChanged;
+                    scheduler.OnSubscriptionError -= subscriptionError;
+                    if (migrate) EndMigration(sessionId, status);
+                    if (upgrade) EndUpgrade(sessionId, status);
                 };
-                ItemSingleton.Instance.OnNoSubscriptionsChanged += delegate
-                {
-                    if (migrate) EndMigration(sessionId, 1);
-                    if (upgrade) EndUpgrade(sessionId, 1);
-                };
-                scheduler.OnSubscriptionError += delegate { if (migrate) EndMigration(sessionId, 0); if (upgrade) EndUpgrade(sessionId, 0); };
+                downloadCompleted = delegate { end(1); };
+                noSubscriptionReceived = delegate { end(1); };
+                noSubscriptionsChanged = delegate { end(1); };
+                subscriptionError = delegate { end(0); };
+                PackageDownloader.Instance.OnDownloadCompletedMigrated += downloadCompleted;
+                scheduler.OnNoSubscriptionReceived += noSubscriptionReceived;
+                ItemSingleton.Instance.OnNoSubscriptionsChanged += noSubscriptionsChanged;
+                scheduler.OnSubscriptionError += subscriptionError;
 
                 if (migrate) StartMigration(sessionId);
                 if (upgrade) StartUpgrade(sessionId);
