@@ -1,7 +1,9 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.ServiceModel;
 using BribeRo.commonutils.subscriptions;
 using BribeRo.datacontracts.subscriptions;
@@ -67,6 +69,12 @@ namespace QuadaRoAgent.Tests
                 Agent.UseSession(client, 603);
                 Assert.Contains("Connection Problem", prompts);
                 Assert.ThrowsAny<FaultException>(() => client.Items.processSubscriptionInformation());
+
+                // Nor a cache that holds what the agent does not store
+                string signature = Path.Combine(Agent.SessionFolder(603), "Signature.trk");
+                PersistanceUtility.StoreObject(new ArrayList() { "Cached Kit" }, signature);
+                object cache = null;
+                Assert.Throws<SerializationException>(() => PersistanceUtility.ReadObject(ref cache, signature));
             }
             finally
             {

@@ -141,6 +141,7 @@ namespace ElveRix.HttpServer
             catch (Exception ex)
             {
                 Log4NetHelper.LogInstance.Warn("Error answering the web page request", ex);
+                context.Response.Abort();
             }
         }
     }

@@ -315,7 +315,7 @@ namespace ElveRix
                         OnSubscriptionError();
                     }
                 }
-                catch (Exception) { Log4NetHelper.LogInstance.Error("Error notifying user of error", ex); }
+                catch (Exception exNotify) { Log4NetHelper.LogInstance.Error("Error notifying user of error", exNotify); }
 
                 //Release execution lock
                 isExecuting = false;

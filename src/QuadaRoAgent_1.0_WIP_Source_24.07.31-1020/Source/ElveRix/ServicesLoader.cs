@@ -73,6 +73,7 @@ namespace ElveRix
                         {
                             logger.Error("Error closing service ", ex);
                         }
+                        serviceHost.Abort();
                     }
                 }
             }
