@@ -368,26 +368,26 @@ namespace ElveRix.applications
             if (orderVersionDirs.Any())
                 lastVersion = GetLastDirName(orderVersionDirs.FirstOrDefault());
 
-            var vv = lastVersion.Replace("Version ", string.Empty);
-            var iChar = vv.IndexOf(char.Parse("_"));
+            var versionNumber = lastVersion.Replace("Version ", string.Empty);
+            var iChar = versionNumber.IndexOf(char.Parse("_"));
             if (iChar > -1)
             {
-                vv = vv.Substring(0, iChar);
+                versionNumber = versionNumber.Substring(0, iChar);
             }
-            Int32.TryParse(vv, out v);
+            Int32.TryParse(versionNumber, out v);
             
             return v;
         }
 
         private static string GetLastDirName(string fullName)
         {
-            var desextension = fullName;
-            var iChar = (desextension).LastIndexOf(Path.DirectorySeparatorChar);
+            var dirName = fullName;
+            var iChar = (dirName).LastIndexOf(Path.DirectorySeparatorChar);
             if (iChar > -1)
             {
-                desextension = desextension.Substring(iChar + 1);
+                dirName = dirName.Substring(iChar + 1);
             }
-            return desextension;
+            return dirName;
         }
 
         private static IEnumerable<string> GetSharedProducts(int fromId, IEnumerable<string> subDirsFrom, int toId, IEnumerable<string> subDirsTo)

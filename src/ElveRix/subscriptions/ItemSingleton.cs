@@ -950,9 +950,9 @@ namespace ElveRix.subscriptions
         {
             Log4NetHelper.LogInstance.Debug("subs will be read");
             string fileName = Path.Combine(DirectoryUtil.getSessionDirectory("Session", sessionID), STR_Signaturetrk);
-            object sbjContainer = new CacheContainer();
-            PersistanceUtility.ReadObject(ref sbjContainer, fileName);
-            List<AssociatedProduct> associatedProducts = (sbjContainer as CacheContainer).associatedProducts;
+            object container = new CacheContainer();
+            PersistanceUtility.ReadObject(ref container, fileName);
+            List<AssociatedProduct> associatedProducts = (container as CacheContainer).associatedProducts;
             return associatedProducts;
         }
         private List<Component> GetActiveComponents(Item[] items)
@@ -2283,19 +2283,19 @@ namespace ElveRix.subscriptions
         }
         private Dictionary<string, Strategy> getVersionsByComponent(int SessionID)
         {
-            Dictionary<string, Strategy> rlt = null;
-            if (!m_VersionByComponentBySession.TryGetValue(SessionID, out rlt))
+            Dictionary<string, Strategy> versionsByComponent = null;
+            if (!m_VersionByComponentBySession.TryGetValue(SessionID, out versionsByComponent))
             {
                 lock (m_VersionByComponentBySession)
                 {
-                    if (!m_VersionByComponentBySession.TryGetValue(SessionID, out rlt))
+                    if (!m_VersionByComponentBySession.TryGetValue(SessionID, out versionsByComponent))
                     {
-                        rlt = new Dictionary<string, Strategy>();
-                        m_VersionByComponentBySession[SessionID] = rlt;
+                        versionsByComponent = new Dictionary<string, Strategy>();
+                        m_VersionByComponentBySession[SessionID] = versionsByComponent;
                     }
                 }
             }
-            return rlt;
+            return versionsByComponent;
         }
 
         public bool validateComponent(string Name, int Type)
