@@ -106,9 +106,8 @@ namespace ElveRix
 
         private void GetUpgradeFlags(int sessionId, out bool migrate, out bool upgrade)
         {
-            bool newVer;
-            var ls = VersionUtils.ReadSetting(sessionId, out newVer);
-            var newVersion = newVer;
+            bool newVersion;
+            var ls = VersionUtils.ReadSetting(sessionId, out newVersion);
 
             var sessionIdSet = ls.SessionId > 0;
 

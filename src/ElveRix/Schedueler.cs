@@ -395,7 +395,6 @@ namespace ElveRix
                             {
                                 try
                                 {
-                                    var subs = GetSubscriptionsCount();
                                     PackageInfoSingleton.IsUpdateInProgress = false;
                                     ItemSingleton.Instance.processSubscriptionInformation();
                                     if (GetSubscriptionsCount() == 0)

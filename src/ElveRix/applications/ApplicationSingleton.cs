@@ -369,7 +369,7 @@ namespace ElveRix.applications
                 lastVersion = GetLastDirName(orderVersionDirs.FirstOrDefault());
 
             var versionNumber = lastVersion.Replace("Version ", string.Empty);
-            var iChar = versionNumber.IndexOf(char.Parse("_"));
+            var iChar = versionNumber.IndexOf('_');
             if (iChar > -1)
             {
                 versionNumber = versionNumber.Substring(0, iChar);
@@ -382,7 +382,7 @@ namespace ElveRix.applications
         private static string GetLastDirName(string fullName)
         {
             var dirName = fullName;
-            var iChar = (dirName).LastIndexOf(Path.DirectorySeparatorChar);
+            var iChar = dirName.LastIndexOf(Path.DirectorySeparatorChar);
             if (iChar > -1)
             {
                 dirName = dirName.Substring(iChar + 1);
@@ -417,7 +417,6 @@ namespace ElveRix.applications
                 var shared = GetSharedProducts(lastSessionId,
                     lastSessionProducts.ToList(), sessionId,
                     sessionProducts.ToList());
-                var foundNewer = false;
                 foreach (var sharedProduct in shared)
                 {
                     var prod = GetLastDirName(sharedProduct);
@@ -427,7 +426,6 @@ namespace ElveRix.applications
                     var actualVer = GetVersionFromFolderName(actualSessionName);
                     if (lastVer > actualVer)
                     {
-                        foundNewer = true;
                         var dir = new DirectoryInfo(actualSessionName);
                         if (dir.Exists)
                         {

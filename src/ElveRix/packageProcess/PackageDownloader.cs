@@ -162,7 +162,7 @@ namespace ElveRix.packageProcess
         public void Callback(IAsyncResult ar)
         {
             ProcessingPackage del = (ProcessingPackage)ar.AsyncState;
-            notificationNedeed = (bool)del.EndInvoke(ar) || notificationNedeed;
+            notificationNedeed = del.EndInvoke(ar) || notificationNedeed;
 
             if (counter > 0)
             {
@@ -858,9 +858,7 @@ namespace ElveRix.packageProcess
                             foreach (string file in fileEld)
                             {
 
-                                Import.ImportResult result = null;
-
-                                result = import.ImportELIS(Path.GetFullPath(file), false);
+                                Import.ImportResult result = import.ImportELIS(Path.GetFullPath(file), false);
 
                                 if (result.Success)
                                 {

@@ -305,10 +305,7 @@ namespace ElveRix.subscriptions
             }
             if (result == 0)
             {
-                int statusAId = versionA.StatusID;
-                int statusBId = versionB.StatusID;
-
-                result = statusAId - statusBId;
+                result = versionA.StatusID - versionB.StatusID;
             }
             if (result == 0)
             {
@@ -435,9 +432,7 @@ namespace ElveRix.subscriptions
 
         internal Strategy GetVersionOfVersionInfo(int sessionId, Item item, VersionInfo versionInfo, bool isLatestVersion)
         {
-            Strategy version;
-
-            version = new Strategy()
+            Strategy version = new Strategy()
             {
                 StrategyID = versionInfo.StrategyID,
                 StatusID = getVersionStatusID(versionInfo),
@@ -2348,7 +2343,7 @@ namespace ElveRix.subscriptions
         {
             int SessionID = getLastSessionID();
             LocalSetting setting = VersionUtils.ReadSetting(SessionID);
-            int elVersion = (int)Interop.GetELVersion();
+            int elVersion = Interop.GetELVersion();
             if (setting == null)
             {
                 setting = new LocalSetting();

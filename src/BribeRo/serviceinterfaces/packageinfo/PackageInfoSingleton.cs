@@ -417,7 +417,7 @@ namespace BribeRo.serviceinterfaces.packageinfo
             PackageInfoContainer pitem = new PackageInfoContainer();
             string cacheFilename = Path.Combine(DirectoryUtil.getSessionDirectory("Session", sessionID), STR_Validationtrk);
             PersistanceUtility.ReadObject(ref pitem, cacheFilename);
-            return pitem as PackageInfoContainer;
+            return pitem;
         }
 
         public void Callback(IAsyncResult ar)
