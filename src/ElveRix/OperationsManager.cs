@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using com.quadaro.commons;
+using BribeRo.commonutils;
 using BribeRo.commonutils.subscriptions;
 using BribeRo.datacontracts.subscriptions;
 using BribeRo.serviceinterfaces.packageinfo;
@@ -168,7 +169,7 @@ namespace ElveRix
                 {
                     Log4NetHelper.LogInstance.DebugFormat("Starting the scheduler due session change, new sessionID: {0}", sessionID);
                     StartHttpCommandDispatcher();
-                    if (ApplicationSingleton.Instance.getFeedStatus() == 0)
+                    if (ApplicationSingleton.Instance.getFeedStatus() == (int)CommonUtils.FeedStatus.eOk)
                     {
                         scheduler.Start();
                     }
@@ -178,7 +179,7 @@ namespace ElveRix
 
         private void app_FeedStatusChanged(int feedStatus)
         {
-            if (feedStatus == 0)
+            if (feedStatus == (int)CommonUtils.FeedStatus.eOk)
             {
                 System.Threading.Thread.Sleep(500);
                 Log4NetHelper.LogInstance.InfoFormat("Feed Status changed on the operation manager, feedStatus:{0} ", feedStatus);

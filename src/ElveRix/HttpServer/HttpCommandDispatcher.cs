@@ -100,7 +100,7 @@ namespace ElveRix.HttpServer
             string command = context.Request.Url.AbsolutePath.Trim('/');
             if (!CommandExists(command))
             {
-                context.Response.StatusCode = 404;
+                context.Response.StatusCode = (int)HttpStatusCode.NotFound;
                 context.Response.Close();
                 return;
             }

@@ -1393,7 +1393,7 @@ namespace ElveRix.subscriptions
         {
             Log4NetHelper.LogInstance.Info("Connecting to the subscription service...");
 
-            if (ElveRix.applications.ApplicationSingleton.Instance.getFeedStatus() == 0 && sessionID > 0)// isLoggedIn()
+            if (ElveRix.applications.ApplicationSingleton.Instance.getFeedStatus() == (int)CommonUtils.FeedStatus.eOk && sessionID > 0)// isLoggedIn()
             {
                 Log4NetHelper.LogInstance.DebugFormat("It's connected... {0}.", sessionID);
 
