@@ -11,12 +11,10 @@ namespace ElveRix.applications
     using System.IO;
     using System.Linq;
     using callbacksubscriptions;
-    using System.Runtime.InteropServices;
     using BribeRo.commonutils;
     using QuadaRoNetworkLibrary.EasyLanguage;
     using System.Windows.Forms;
 
-    [StructLayout(LayoutKind.Auto, CharSet=System.Runtime.InteropServices.CharSet.Unicode)]
     public class ApplicationSingleton
     {
         private int _groupId;

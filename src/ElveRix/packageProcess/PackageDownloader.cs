@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.ServiceModel;
 using System.ServiceModel.Description;
 using System.Threading;
@@ -29,7 +28,6 @@ using StrategyNetworkProxy.proxies.packageservice;
 
 namespace ElveRix.packageProcess
 {
-    [StructLayout(LayoutKind.Auto, CharSet = CharSet.Unicode)]
     public class PackageDownloader
     {
         #region events
