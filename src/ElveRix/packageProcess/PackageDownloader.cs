@@ -83,7 +83,7 @@ namespace ElveRix.packageProcess
 
         private int getLastSessionID()
         {
-            return (this.lastSessionID);
+            return this.lastSessionID;
         }
 
         private void Instance_SessionChanged(int newID)
